@@ -28,7 +28,7 @@ namespace zenraLix.MassTransit {
         /// Adds the same filter type to consume, publish and send, so all three directions go
         /// through one class.
         /// </summary>
-        public static void UseLogging<T>(this T configurator, IServiceProvider provider)
+        public static void UseLogging<T>(this T configurator, IRegistrationContext provider)
             where T : IConsumePipeConfigurator, IPublishPipelineConfigurator, ISendPipelineConfigurator {
 
             configurator.UseConsumeFilter(typeof(LoggingFilter<>), provider);
@@ -39,21 +39,21 @@ namespace zenraLix.MassTransit {
         /// <summary>
         /// Validation failures throw ValidationException, which the default retry policy ignores.
         /// </summary>
-        public static void UseFluentValidation(this IConsumePipeConfigurator configurator, IServiceProvider provider) {
+        public static void UseFluentValidation(this IConsumePipeConfigurator configurator, IRegistrationContext provider) {
             configurator.UseConsumeFilter(typeof(FluentValidationFilter<>), provider);
         }
 
         /// <summary>
         /// Must run on every consume for IConsumeContextAccessor to return the current message.
         /// </summary>
-        public static void UseConsumeContextAccessor(this IConsumePipeConfigurator configurator, IServiceProvider provider) {
+        public static void UseConsumeContextAccessor(this IConsumePipeConfigurator configurator, IRegistrationContext provider) {
             configurator.UseConsumeFilter(typeof(ConsumeContextAccessorFilter<>), provider);
         }
 
         /// <summary>
         /// Copies the web user id into the "userId" header of each published message.
         /// </summary>
-        public static void UseForwardedHttpContextUser(this IPublishPipelineConfigurator configurator, IServiceProvider provider) {
+        public static void UseForwardedHttpContextUser(this IPublishPipelineConfigurator configurator, IRegistrationContext provider) {
             configurator.UsePublishFilter(typeof(ForwardedHttpContextUser<>), provider);
         }
 

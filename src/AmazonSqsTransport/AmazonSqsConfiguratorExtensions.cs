@@ -15,7 +15,7 @@ namespace zenraLix.MassTransit.AmazonSqsTransport
         /// </summary>
         public static void UseDefaultFifoParameters<T>(
             this T configurator,
-            IServiceProvider provider
+            IRegistrationContext provider
         )
             where T : IPublishPipelineConfigurator, ISendPipelineConfigurator
         {

@@ -1,21 +1,28 @@
+using System;
 using System.Threading.Tasks;
 using MassTransit;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace zenraLix.MassTransit.Filters {
     /// <summary>
     /// Stores the incoming context in the accessor before the rest of the pipe runs.
     /// </summary>
     public class ConsumeContextAccessorFilter<T> : IFilter<ConsumeContext<T>> where T : class {
-        private readonly IConsumeContextAccessor _consumeContextAccessor;
+        private readonly IServiceProvider _serviceProvider;
 
-        public ConsumeContextAccessorFilter(IConsumeContextAccessor consumeContextAccessor) {
-            _consumeContextAccessor = consumeContextAccessor;
+        public ConsumeContextAccessorFilter(IServiceProvider serviceProvider) {
+            _serviceProvider = serviceProvider;
         }
 
         public async Task Send(ConsumeContext<T> context, IPipe<ConsumeContext<T>> next) {
-            // The accessor is backed by AsyncLocal, so the value stays visible in code awaited
+            var accessor = _serviceProvider.GetService<IConsumeContextAccessor>();
+
+            // The accessor is optional. Without a registration, the message is passed on
+            // unchanged. It is backed by AsyncLocal, so the value stays visible in code awaited
             // from next.Send.
-            _consumeContextAccessor.ConsumeContext = context;
+            if (accessor != null) {
+                accessor.ConsumeContext = context;
+            }
 
             await next.Send(context);
         }

@@ -4,30 +4,44 @@ using System.Linq;
 using System.Threading.Tasks;
 using FluentValidation;
 using MassTransit;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace zenraLix.MassTransit.Filters {
     /// <summary>
-    /// Validates only when an IValidator of T is registered; message types without one pass
-    /// through.
+    /// Runs every registered IValidator of T before the consumer; any failure throws and the
+    /// consumer is never called. Message types without a validator pass through.
     /// </summary>
     public class FluentValidationFilter<T> : IFilter<ConsumeContext<T>> where T : class {
-        public Task Send(ConsumeContext<T> context, IPipe<ConsumeContext<T>> next) {
-            // The validator is resolved from the message's scoped provider, so scoped validators
-            // work.
-            var validator = context.GetPayload<IServiceProvider>()?.GetService<IValidator<T>>();
+        private readonly IEnumerable<IValidator<T>> _validators;
+
+        public FluentValidationFilter(IEnumerable<IValidator<T>> validators) {
+            _validators = validators;
+        }
+
+        public async Task Send(ConsumeContext<T> context, IPipe<ConsumeContext<T>> next) {
+            // The filter is resolved from the message's scope, so scoped validators work.
 
             // ReSharper disable once InvertIf
-            if (validator != null) {
-                var validationResult = validator.Validate(context.Message);
-                
-                if (!validationResult.IsValid) {
+            if (_validators.Any()) {
+                var validationContext = new ValidationContext<T>(context.Message);
+
+                // All validators share one validation context and run concurrently. Their failures
+                // are reported together in a single ValidationException.
+                var results = await Task.WhenAll(
+                    _validators.Select(v => v.ValidateAsync(validationContext, context.CancellationToken))
+                );
+
+                var failures = results
+                               .Where(r => r.Errors.Any())
+                               .SelectMany(r => r.Errors)
+                               .ToList();
+
+                if (failures.Any()) {
                     // Thrown before the consumer runs, so an invalid message never reaches it.
-                    throw new ValidationException(GetErrors(validationResult));
+                    throw new ValidationException(GetErrors(new FluentValidation.Results.ValidationResult(failures)), failures);
                 }
             }
 
-            return next.Send(context);
+            await next.Send(context);
         }
 
         public void Probe(ProbeContext context) {
