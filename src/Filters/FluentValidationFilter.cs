@@ -22,12 +22,10 @@ namespace zenraLix.MassTransit.Filters {
 
             // ReSharper disable once InvertIf
             if (_validators.Any()) {
-                var validationContext = new ValidationContext<T>(context.Message);
-
-                // All validators share one validation context and run concurrently. Their failures
-                // are reported together in a single ValidationException.
+                // Each validator validates the message on its own, and all run concurrently. Their
+                // failures are reported together in a single ValidationException.
                 var results = await Task.WhenAll(
-                    _validators.Select(v => v.ValidateAsync(validationContext, context.CancellationToken))
+                    _validators.Select(v => v.ValidateAsync(context.Message, context.CancellationToken))
                 );
 
                 var failures = results
