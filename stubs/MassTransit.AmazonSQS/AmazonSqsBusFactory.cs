@@ -23,7 +23,7 @@ namespace MassTransit
 
     public class AmazonSqsHostConfigurator : IAmazonSqsHostConfigurator
     {
-        public string Region { get; set; }
+        public string Region { get; internal set; }
 
         public string AccessKeyId { get; private set; }
 
