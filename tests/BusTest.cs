@@ -66,7 +66,7 @@ namespace zenraLix.MassTransit.Tests {
     public class Probe {
         private readonly ConcurrentDictionary<Type, Channel<ConsumeContext>> _received = new();
 
-        public Channel<ConsumeContext> Of<T>() => _received.GetOrAdd(typeof(T), _ => Channel.CreateUnbounded<ConsumeContext>());
+        private Channel<ConsumeContext> Of<T>() => _received.GetOrAdd(typeof(T), _ => Channel.CreateUnbounded<ConsumeContext>());
 
         public void Add<T>(ConsumeContext<T> context) where T : class => Of<T>().Writer.TryWrite(context);
 
@@ -84,7 +84,7 @@ namespace zenraLix.MassTransit.Tests {
             _probe = probe;
         }
 
-        public virtual Task Consume(ConsumeContext<T> context) {
+        public Task Consume(ConsumeContext<T> context) {
             _probe.Add(context);
             return Task.CompletedTask;
         }
