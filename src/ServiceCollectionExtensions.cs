@@ -71,7 +71,7 @@ namespace zenraLix.MassTransit {
 
                     // Prefetch and concurrency are set only on SQS endpoints; in-memory keeps its
                     // defaults.
-                    cfg.ConfigureAllEndpoints((Action<IReceiveEndpointConfigurator>)(endpointConfigurator => {
+                    cfg.ConfigureAllEndpoints(endpointConfigurator => {
                         if (massTransitConfig.PrefetchCount.HasValue) {
                             endpointConfigurator.PrefetchCount = massTransitConfig.PrefetchCount.Value;
                         }
@@ -79,7 +79,7 @@ namespace zenraLix.MassTransit {
                         if (massTransitConfig.ConcurrentMessageLimit.HasValue) {
                             endpointConfigurator.ConcurrentMessageLimit = massTransitConfig.ConcurrentMessageLimit.Value;
                         }
-                    }));
+                    });
 
                     // Queue names get the scope as prefix and the suffix plus ".fifo", e.g. Suffix
                     // "-dev" gives names ending "-dev.fifo".
