@@ -83,7 +83,7 @@ namespace zenraLix.MassTransit {
 
                     // Queue names get the scope as prefix and the suffix plus ".fifo", e.g. Suffix
                     // "-dev" gives names ending "-dev.fifo".
-                    cfg.ConfigureEndpoints(context, new CustomAmazonSqsEndpointNameFormatter(awsConfig.Scope, awsConfig.Suffix + ".fifo"));
+                    cfg.ConfigureEndpoints(context, new CustomAmazonSqsEndpointNameFormatter(awsConfig.Scope, awsConfig.Suffix + AmazonSqsHelper.FifoSuffix));
                 });
             });
         }

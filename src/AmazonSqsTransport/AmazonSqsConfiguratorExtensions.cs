@@ -34,7 +34,7 @@ namespace zenraLix.MassTransit.AmazonSqsTransport
                     ),
                     scope
                 ),
-                suffix + ".fifo",
+                suffix + AmazonSqsHelper.FifoSuffix,
                 type => type.GetInterfaces().All(x => x != typeof(Fault))
             );
 
